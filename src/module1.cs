@@ -65,7 +65,7 @@ namespace AutoUpdate
                     File.WriteAllBytes(tempimage, memoryStream.ToArray());
                 }
 
-                My.MyProject.Forms.Form1.FormClosed += delegate
+                myForm.FormClosed += delegate
                 {
                     try
                     {

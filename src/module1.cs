@@ -82,6 +82,7 @@ namespace AutoUpdate
                 };
                 myForm.PictureBox1.ImageLocation = tempimage;
                 myForm.PictureBox1.SizeMode = PictureBoxSizeMode.CenterImage;
+                myForm.Show();
                 CheckUpdate("https://files.example/Guest/" + NameUpdCat + "/");
                 while (Busy)
                 {
@@ -182,6 +183,7 @@ namespace AutoUpdate
                     return;
                 }
 
+                KillAppExe();
                 ProcessUpdate();
             }
             catch (Exception ex2)
@@ -264,7 +266,7 @@ namespace AutoUpdate
                                     }
                                     else
                                     {
-                                        DateTime.TryParseExact(Conversions.ToString(NewLateBinding.LateGet(objectValue3, null, "Trim", new object[0], null, null, null)), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var _);
+                                        flag = DateTime.TryParseExact(Conversions.ToString(NewLateBinding.LateGet(objectValue3, null, "Trim", new object[0], null, null, null)), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) && DateTime.Compare(date, File.GetLastWriteTimeUtc(text2)) > 0;
                                     }
                                     if (flag)
                                     {

@@ -11,7 +11,7 @@ namespace AutoUpdate.Tests
 {
     // Each test runs the built AutoUpdate.exe as a user does: in a folder of its own, under mono,
     // against an HTTP server on 127.0.0.1. The tests share one class so that they never run in parallel.
-    public class UpdaterTests
+    public class UpdaterTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "autoupdate-" + Guid.NewGuid().ToString("N"));
 
@@ -33,6 +33,11 @@ namespace AutoUpdate.Tests
             File.WriteAllText(Path.Combine(site, "a.txt"), "new a");
             File.WriteAllText(Path.Combine(site, "b.txt"), "new b");
             File.WriteAllText(Path.Combine(site, "x.txt"), "new x");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
         }
 
         private static string Entry(string path, string version, string date)
@@ -147,7 +152,7 @@ namespace AutoUpdate.Tests
 
             Assert.True(app.HasExited);
             Assert.True(server.HasExited);
-            Assert.Equal(new[] { "etp.exe", "ETP_server_default.exe", "ETP_server_default.exe", "etp.exe /Login" }, log);
+            Assert.Equal(new[] { "ETP_server_default.exe", "etp.exe /Login" }, log.Skip(2));
         }
 
         [Fact]

@@ -276,14 +276,20 @@ namespace AutoUpdate
                                             Operators.ConcatenateObject(RemoteUri, objectValue),
                                             fileName
                                         }, null, null, new bool[2] { false, true }, IgnoreReturn: true);
-                                        File.Copy(fileName, text2, overwrite: true);
-                                        if (DateTime.TryParse(Conversions.ToString(objectValue3), out LastModified))
+                                        try
                                         {
-                                            File.SetLastWriteTimeUtc(text2, LastModified);
+                                            File.Copy(fileName, text2, overwrite: true);
+                                            if (DateTime.TryParse(Conversions.ToString(objectValue3), out LastModified))
+                                            {
+                                                File.SetLastWriteTimeUtc(text2, LastModified);
+                                            }
                                         }
-                                        if (File.Exists(fileName))
+                                        finally
                                         {
-                                            File.Delete(fileName);
+                                            if (File.Exists(fileName))
+                                            {
+                                                File.Delete(fileName);
+                                            }
                                         }
                                     }
                                     IncrementProgress();

@@ -120,7 +120,6 @@ namespace AutoUpdate
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                Exception ex = ex2;
                 ProjectData.ClearProjectError();
             }
         }
@@ -189,7 +188,6 @@ namespace AutoUpdate
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                Exception ex = ex2;
                 myUpdate = 0;
                 ProjectData.ClearProjectError();
             }
@@ -208,10 +206,9 @@ namespace AutoUpdate
                 }
                 UpdateLabel2("Проверка версий закончена.");
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
-                Exception ex = ex2;
+                ProjectData.SetProjectError(ex);
                 UpdateLabel2("Ошибка: " + ex.Message);
                 ProjectData.ClearProjectError();
                 return;
@@ -302,10 +299,9 @@ namespace AutoUpdate
                 UpdateLabel1("Обновление приложения закончено!");
                 Interlocked.Increment(ref myUpdate);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                Exception ex = ex4;
+                ProjectData.SetProjectError(ex);
                 UpdateLabel2("Ошибка при обновлении: " + ex.Message);
                 ProjectData.ClearProjectError();
             }

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -93,10 +92,10 @@ namespace AutoUpdate
                 string text2 = Path.Combine(Application.StartupPath, "etp.ini");
                 if (File.Exists(text2))
                 {
-                    object obj = File.ReadAllLines(text2);
-                    if (Operators.ConditionalCompareObjectGreater(RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)), 2, TextCompare: false))
+                    string[] lines = File.ReadAllLines(text2);
+                    if (lines.Length > 2)
                     {
-                        s_wifi = Conversions.ToString(NewLateBinding.LateGet(NewLateBinding.LateIndexGet(obj, new object[1] { 2 }, null), null, "Trim", new object[0], null, null, null));
+                        s_wifi = lines[2].Trim();
                     }
                     if (!string.IsNullOrEmpty(s_wifi))
                     {
@@ -167,13 +166,13 @@ namespace AutoUpdate
                 }
                 else
                 {
-                    object obj = Interaction.Command().Split('|');
-                    if (Operators.ConditionalCompareObjectGreaterEqual(RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)), 4, TextCompare: false))
+                    string[] parts = Interaction.Command().Split('|');
+                    if (parts.Length >= 4)
                     {
-                        ExeFile = Conversions.ToString(RuntimeHelpers.GetObjectValue(NewLateBinding.LateIndexGet(obj, new object[1] { 0 }, null)));
-                        RemoteUri = Conversions.ToString(RuntimeHelpers.GetObjectValue(NewLateBinding.LateIndexGet(obj, new object[1] { 1 }, null)));
-                        ManifestFile = Conversions.ToString(RuntimeHelpers.GetObjectValue(NewLateBinding.LateIndexGet(obj, new object[1] { 2 }, null)));
-                        UserID = Conversions.ToString(RuntimeHelpers.GetObjectValue(NewLateBinding.LateIndexGet(obj, new object[1] { 3 }, null)));
+                        ExeFile = parts[0];
+                        RemoteUri = parts[1];
+                        ManifestFile = parts[2];
+                        UserID = parts[3];
                         CommandLine = Interaction.Command();
                     }
                 }
@@ -231,15 +230,15 @@ namespace AutoUpdate
                         while (enumerator.MoveNext())
                         {
                             XmlNode current = (XmlNode)enumerator.Current;
-                            if (!string.IsNullOrEmpty(Conversions.ToString(current.Attributes?["file"]?.Value)))
+                            if (!string.IsNullOrEmpty(current.Attributes?["file"]?.Value))
                             {
-                                object objectValue = current.ChildNodes[0]?.InnerText;
-                                object objectValue2 = current.ChildNodes[1]?.InnerText;
-                                object objectValue3 = current.ChildNodes[2]?.InnerText;
-                                if (!string.IsNullOrEmpty(Conversions.ToString(objectValue)))
+                                string path = current.ChildNodes[0]?.InnerText;
+                                string version = current.ChildNodes[1]?.InnerText;
+                                string date = current.ChildNodes[2]?.InnerText;
+                                if (!string.IsNullOrEmpty(path))
                                 {
 
-                                    string text2 = Path.GetFullPath(Path.Combine(Application.StartupPath, Conversions.ToString(objectValue)));
+                                    string text2 = Path.GetFullPath(Path.Combine(Application.StartupPath, path));
                                     if (!IsWithinFolder(Application.StartupPath, text2))
                                     {
                                         IncrementProgress();
@@ -251,32 +250,28 @@ namespace AutoUpdate
                                     {
                                         flag = true;
                                     }
-                                    else if (!string.IsNullOrWhiteSpace(Conversions.ToString(objectValue2)))
+                                    else if (!string.IsNullOrWhiteSpace(version))
                                     {
                                         FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(text2);
                                         string v = $"{versionInfo.FileMajorPart}.{versionInfo.FileMinorPart}.{versionInfo.FileBuildPart}.{versionInfo.FilePrivatePart}";
-                                        flag = CompareVersion(Conversions.ToString(NewLateBinding.LateGet(objectValue2, null, "Trim", new object[0], null, null, null)), v) > 0;
-                                        if (!flag && DateTime.TryParse(Conversions.ToString(objectValue3), out var result))
+                                        flag = CompareVersion(version.Trim(), v) > 0;
+                                        if (!flag && DateTime.TryParse(date, out var result))
                                         {
                                             flag = DateTime.Compare(result, File.GetLastWriteTimeUtc(text2)) > 0;
                                         }
                                     }
                                     else
                                     {
-                                        flag = DateTime.TryParseExact(Conversions.ToString(NewLateBinding.LateGet(objectValue3, null, "Trim", new object[0], null, null, null)), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) && DateTime.Compare(date, File.GetLastWriteTimeUtc(text2)) > 0;
+                                        flag = DateTime.TryParseExact(date.Trim(), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) && DateTime.Compare(parsed, File.GetLastWriteTimeUtc(text2)) > 0;
                                     }
                                     if (flag)
                                     {
-                                        UpdateLabel2($"Обновление файла {RuntimeHelpers.GetObjectValue(objectValue)}...");
-                                        NewLateBinding.LateCall(webClient2, null, "DownloadFile", new object[2]
-                                        {
-                                            Operators.ConcatenateObject(RemoteUri, objectValue),
-                                            fileName
-                                        }, null, null, new bool[2] { false, true }, IgnoreReturn: true);
+                                        UpdateLabel2($"Обновление файла {path}...");
+                                        webClient2.DownloadFile(RemoteUri + path, fileName);
                                         try
                                         {
                                             File.Copy(fileName, text2, overwrite: true);
-                                            if (DateTime.TryParse(Conversions.ToString(objectValue3), out LastModified))
+                                            if (DateTime.TryParse(date, out LastModified))
                                             {
                                                 File.SetLastWriteTimeUtc(text2, LastModified);
                                             }

@@ -223,7 +223,7 @@ namespace AutoUpdate
                 xmlDocument.Load(text);
                 xmlNodeList = xmlDocument.SelectNodes("/update/name");
                 InitProgress(xmlNodeList.Count);
-                using (WebClient webClient2 = new WebClient())
+                using (WebClient webClient = new WebClient())
                 {
                     {
                         enumerator = xmlNodeList.GetEnumerator();
@@ -238,42 +238,42 @@ namespace AutoUpdate
                                 if (!string.IsNullOrEmpty(path))
                                 {
 
-                                    string text2 = Path.GetFullPath(Path.Combine(Application.StartupPath, path));
-                                    if (!IsWithinFolder(Application.StartupPath, text2))
+                                    string localPath = Path.GetFullPath(Path.Combine(Application.StartupPath, path));
+                                    if (!IsWithinFolder(Application.StartupPath, localPath))
                                     {
                                         IncrementProgress();
                                         continue;
                                     }
                                     string fileName = Path.Combine(Application.StartupPath, Guid.NewGuid().ToString("N"));
                                     bool flag = false;
-                                    if (!File.Exists(text2))
+                                    if (!File.Exists(localPath))
                                     {
                                         flag = true;
                                     }
                                     else if (!string.IsNullOrWhiteSpace(version))
                                     {
-                                        FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(text2);
+                                        FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(localPath);
                                         string v = $"{versionInfo.FileMajorPart}.{versionInfo.FileMinorPart}.{versionInfo.FileBuildPart}.{versionInfo.FilePrivatePart}";
                                         flag = CompareVersion(version.Trim(), v) > 0;
                                         if (!flag && DateTime.TryParse(date, out var result))
                                         {
-                                            flag = DateTime.Compare(result, File.GetLastWriteTimeUtc(text2)) > 0;
+                                            flag = DateTime.Compare(result, File.GetLastWriteTimeUtc(localPath)) > 0;
                                         }
                                     }
                                     else
                                     {
-                                        flag = DateTime.TryParseExact(date.Trim(), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) && DateTime.Compare(parsed, File.GetLastWriteTimeUtc(text2)) > 0;
+                                        flag = DateTime.TryParseExact(date.Trim(), "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) && DateTime.Compare(parsed, File.GetLastWriteTimeUtc(localPath)) > 0;
                                     }
                                     if (flag)
                                     {
                                         UpdateLabel2($"Обновление файла {path}...");
-                                        webClient2.DownloadFile(RemoteUri + path, fileName);
+                                        webClient.DownloadFile(RemoteUri + path, fileName);
                                         try
                                         {
-                                            File.Copy(fileName, text2, overwrite: true);
+                                            File.Copy(fileName, localPath, overwrite: true);
                                             if (DateTime.TryParse(date, out LastModified))
                                             {
-                                                File.SetLastWriteTimeUtc(text2, LastModified);
+                                                File.SetLastWriteTimeUtc(localPath, LastModified);
                                             }
                                         }
                                         finally
